@@ -624,13 +624,6 @@ namespace AlmeRo
                         setupIsTemp = true;
                         Log.Write("extracted " + res);
                     }
-                    if (closeAfterInstall && res != null)
-                    {
-                        // An extracted temp copy removes itself; a caller's file is theirs to keep.
-                        try { File.Delete(setupFile); } catch { }
-                        Dispatcher.BeginInvoke(new Action(() => { phase = Phase.InstallFailed; Close(); }));
-                        return;
-                    }
                     var p = Process.Start(new ProcessStartInfo(setupFile, "/S") { UseShellExecute = true });
                     Log.Write("installer started: " + setupFile);
                     Dispatcher.BeginInvoke(new Action(() => { installer = p; installStart = DateTime.Now; }));
