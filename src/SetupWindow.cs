@@ -35,7 +35,7 @@ namespace AlmeRo
         Ring ring;
         Image orb;
         ScaleTransform orbScale;
-        TextBlock t1, t2, pillText;
+        TextBlock titleText, subText, pillText;
         Border pill;
         StackPanel steps;
         double shown, target;
@@ -270,7 +270,7 @@ namespace AlmeRo
             stage.Children.Add(orb);
             center.Children.Add(stage);
 
-            t1 = new TextBlock
+            titleText = new TextBlock
             {
                 FontFamily = TitleFont,
                 FontSize = 23,
@@ -279,7 +279,7 @@ namespace AlmeRo
                 HorizontalAlignment = HorizontalAlignment.Center,
                 Margin = new Thickness(0, 14, 0, 0),
             };
-            t2 = new TextBlock
+            subText = new TextBlock
             {
                 FontFamily = UiFont,
                 FontSize = 15,
@@ -290,8 +290,8 @@ namespace AlmeRo
                 TextWrapping = TextWrapping.Wrap,
                 MaxWidth = 440,
             };
-            center.Children.Add(t1);
-            center.Children.Add(t2);
+            center.Children.Add(titleText);
+            center.Children.Add(subText);
 
             pillText = new TextBlock
             {
@@ -315,20 +315,20 @@ namespace AlmeRo
                 Visibility = Visibility.Collapsed,
                 RenderTransformOrigin = new Point(0.5, 0.5),
             };
-            var ps = new ScaleTransform(1, 1);
-            pill.RenderTransform = ps;
+            var pillScale = new ScaleTransform(1, 1);
+            pill.RenderTransform = pillScale;
             var ease = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut };
             pill.MouseEnter += (s, e) =>
             {
                 var a = new System.Windows.Media.Animation.DoubleAnimation(1.03, TimeSpan.FromMilliseconds(200)) { EasingFunction = ease };
-                ps.BeginAnimation(ScaleTransform.ScaleXProperty, a);
-                ps.BeginAnimation(ScaleTransform.ScaleYProperty, a);
+                pillScale.BeginAnimation(ScaleTransform.ScaleXProperty, a);
+                pillScale.BeginAnimation(ScaleTransform.ScaleYProperty, a);
             };
             pill.MouseLeave += (s, e) =>
             {
                 var a = new System.Windows.Media.Animation.DoubleAnimation(1, TimeSpan.FromMilliseconds(200)) { EasingFunction = ease };
-                ps.BeginAnimation(ScaleTransform.ScaleXProperty, a);
-                ps.BeginAnimation(ScaleTransform.ScaleYProperty, a);
+                pillScale.BeginAnimation(ScaleTransform.ScaleXProperty, a);
+                pillScale.BeginAnimation(ScaleTransform.ScaleYProperty, a);
             };
             pill.MouseLeftButtonUp += (s, e) => PillClicked();
             center.Children.Add(pill);
@@ -344,9 +344,9 @@ namespace AlmeRo
             {
                 if (i > 0)
                 {
-                    System.Windows.Shapes.Path a = Stroke("M9 6l6 6-6 6", 12, 2.4, Hex("#44444C"));
-                    a.Margin = new Thickness(10, 1, 10, 0);
-                    steps.Children.Add(a);
+                    System.Windows.Shapes.Path arrow = Stroke("M9 6l6 6-6 6", 12, 2.4, Hex("#44444C"));
+                    arrow.Margin = new Thickness(10, 1, 10, 0);
+                    steps.Children.Add(arrow);
                 }
                 var text = new TextBlock
                 {
@@ -358,10 +358,10 @@ namespace AlmeRo
                 if (i < current)
                 {
                     text.Foreground = Hex("#A3A3AD");
-                    System.Windows.Shapes.Path b = Stroke("M5 12.5l4.5 4.5L19 7.5", 12, 3, Hex("#A3A3AD"));
-                    b.Margin = new Thickness(0, 1, 5, 0);
+                    System.Windows.Shapes.Path check = Stroke("M5 12.5l4.5 4.5L19 7.5", 12, 3, Hex("#A3A3AD"));
+                    check.Margin = new Thickness(0, 1, 5, 0);
                     var panel = new StackPanel { Orientation = Orientation.Horizontal };
-                    panel.Children.Add(b);
+                    panel.Children.Add(check);
                     panel.Children.Add(text);
                     steps.Children.Add(panel);
                 }
@@ -376,9 +376,9 @@ namespace AlmeRo
 
         void SetText(string title, string sub)
         {
-            t1.Text = title;
-            t2.Text = sub ?? "";
-            t2.Visibility = string.IsNullOrEmpty(sub) ? Visibility.Collapsed : Visibility.Visible;
+            titleText.Text = title;
+            subText.Text = sub ?? "";
+            subText.Visibility = string.IsNullOrEmpty(sub) ? Visibility.Collapsed : Visibility.Visible;
         }
 
         void ShowPill(string text)
@@ -564,12 +564,12 @@ namespace AlmeRo
             {
                 target = Math.Min(known ? 1.0 : 0.99, got / (double)denom);
                 string eta = rate > 1000 ? Eta((denom - got) / rate) : "";
-                t2.Text = string.Format("{0:0} of {1:0} MB", Math.Floor(got / 1048576.0), Math.Round(denom / 1048576.0))
-                          + (eta == "" ? "" : " · " + eta);
+                subText.Text = string.Format("{0:0} of {1:0} MB", Math.Floor(got / 1048576.0), Math.Round(denom / 1048576.0))
+                               + (eta == "" ? "" : " · " + eta);
             }
             else
             {
-                t2.Text = string.Format("{0:0} MB", got / 1048576.0);
+                subText.Text = string.Format("{0:0} MB", got / 1048576.0);
             }
         }
 
@@ -684,9 +684,9 @@ namespace AlmeRo
         // Per-user install first, then the per-machine registration.
         static string MellefenExe()
         {
-            string per = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            string perUser = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 @"Programs\theo-desktop\Mellefen.exe");
-            if (File.Exists(per)) return per;
+            if (File.Exists(perUser)) return perUser;
             foreach (var root in new[] { Microsoft.Win32.Registry.CurrentUser, Microsoft.Win32.Registry.LocalMachine })
             {
                 try
@@ -796,13 +796,13 @@ namespace AlmeRo
             var start = DateTime.Now;
             dlTimer = new DispatcherTimerLite(this, 100, () =>
             {
-                double e = (DateTime.Now - start).TotalSeconds;
+                double elapsed = (DateTime.Now - start).TotalSeconds;
                 if (phase == Phase.Download)
                 {
-                    double f = Math.Min(1.0, e / 7.0);
+                    double f = Math.Min(1.0, elapsed / 7.0);
                     long got = (long)(total * f);
                     target = f;
-                    t2.Text = string.Format("{0:0} of 112 MB · {1}", Math.Floor(got / 1048576.0), Eta(21 * (1 - f) + 0.01));
+                    subText.Text = string.Format("{0:0} of 112 MB · {1}", Math.Floor(got / 1048576.0), Eta(21 * (1 - f) + 0.01));
                     if (f >= 1.0)
                     {
                         phase = Phase.Install;
@@ -814,9 +814,9 @@ namespace AlmeRo
                 }
                 else if (phase == Phase.Install)
                 {
-                    target = Math.Min(0.9, 0.9 * (1.0 - Math.Exp(-e / 2.5)));
-                    if (e > 6.0) target = 1.0;
-                    if (e > 6.6) { dlTimer.Stop(); ShowReady(); }
+                    target = Math.Min(0.9, 0.9 * (1.0 - Math.Exp(-elapsed / 2.5)));
+                    if (elapsed > 6.0) target = 1.0;
+                    if (elapsed > 6.6) { dlTimer.Stop(); ShowReady(); }
                 }
             });
         }
