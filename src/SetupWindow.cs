@@ -594,7 +594,7 @@ namespace AlmeRo
                 sub = "Could not reach mellefen.example. Check the internet.";
             else if (we != null && we.Status == WebExceptionStatus.Timeout)
                 sub = "The connection is too slow right now. Try again.";
-            else if (ex is IOException && (((IOException)ex).HResult & 0xFFFF) == 112)
+            else if (ex is IOException && (ex.HResult & 0xFFFF) == 112)
                 sub = "This computer is out of space.";
             SetText("Download stopped", sub);
             ShowPill("Try again");
